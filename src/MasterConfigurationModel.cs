@@ -68,6 +68,11 @@ namespace NationalInstruments.SystemsManagement.MinionConfigurator
 
         public bool IsMinionEnabled => _isMinionServiceRunning && _isMasterConfigFileEnabled;
 
+        /// <summary>
+        /// The agent stores the master's key only once that master has accepted this minion's key.
+        /// </summary>
+        public bool IsMasterKeyAccepted => File.Exists(_minionMasterPubKeyFilePath);
+
         public string ErrorStatus
         {
             get { return _errorStatus; }

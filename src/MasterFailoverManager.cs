@@ -43,6 +43,11 @@ namespace NationalInstruments.SystemsManagement.MinionConfigurator
         {
             // The cast assumes the option came from this manager's own Masters collection.
             var masterOption = (MasterFailoverOption)master;
+            // WPF raises TextChanged when a binding first fills the box, which is no edit.
+            if (masterOption.Name == newName)
+            {
+                return;
+            }
             masterOption.Name = newName;
 
             // If this is the "Add New" option then convert it to a regular one and add a new "Add New" one
