@@ -296,10 +296,12 @@ namespace NationalInstruments.SystemsManagement.MinionConfigurator
                     }
 
                     Serializer serializer = new Serializer();
-                    StreamWriter masterConfigFileWriter = new StreamWriter(_masterConfigFilePath);
-                    serializer.Serialize(masterConfigFileWriter, _parsedYaml);
-                    masterConfigFileWriter.Flush();
-                    masterConfigFileWriter.Close();
+                    using (StreamWriter masterConfigFileWriter = new StreamWriter(_masterConfigFilePath))
+                    {
+                        serializer.Serialize(masterConfigFileWriter, _parsedYaml);
+                        masterConfigFileWriter.Flush();
+                        masterConfigFileWriter.Close();
+                    }
 
                     // The stored server key is removed on every apply, so the agent can accept the
                     // key of the newly configured server.
